@@ -149,17 +149,13 @@ namespace PCrawler
             try
             {
                 string q;
-                Object[] arr = queURLs.ToArray();
-                for (int i = 0; i < arr.Length; i++)
+                while (queURLs.Count > 0)
                 {
-                     q = (string)arr[i];
+                     q = (string)queURLs.Dequeue();
                      // Downloads into the shared html field, which AddUrls then reads, so the
                      // download must come before the insert.
                      html = w.DownloadData(q);        //     Στον Πελάτη τον ρωτάμε για τα περιεχόμενα της ιστοσελίδας να αποθηκεύσουμε
                      AddUrls(targetUrl, q);           //     Προσθήκη των URL στη ΒΔ
-                     // Each pass removes the front of the queue, which matches arr[i] only while
-                     // the snapshot from ToArray and the live queue stay in step.
-                     queURLs.Dequeue();
                      if (q == targetUrl)
                          continue;
                     
@@ -203,10 +199,10 @@ namespace PCrawler
                         if (Uri.TryCreate(current, UriKind.RelativeOrAbsolute, out myUrl))
                         {
                             current = new Uri(uri, myUrl).AbsoluteUri;
-                            // EnqueueURLs runs only when the resolved address fails all three
-                            // scheme checks, because && stops at the first false test.
                             if (!current.StartsWith("http://") && !current.StartsWith("https://") &&
-                                            !Regex.IsMatch(current, "^(http|https):") && !EnqueueURLs(current))
+                                            !Regex.IsMatch(current, "^(http|https):"))
+                                current = "http://" + current;
+                            if (!EnqueueURLs(current))
                                 continue;
                         }
                     }
