@@ -27,7 +27,8 @@ namespace PCrawler
         private ILookup<string, int> map;
         private SqlConnection conn;
         private WebClient w;
-        private byte[] html;
+        [ThreadStatic]
+        private static byte[] html;
         private bool isCanceled = false;
         private Label label1;
         private TextBox urlEdit;
@@ -120,19 +121,22 @@ namespace PCrawler
         }
         private void AddUrls(string targetUrl, string q)
         {
-            // The connection is opened on first use and then kept open for every later insert.
-            if (conn.State == ConnectionState.Closed)
-                conn.Open();
-
-            SqlCommand cmd = new SqlCommand("ADD_URLS", conn)
+            lock (conn)
             {
-                CommandType = CommandType.StoredProcedure,
-                Parameters = { new SqlParameter("@URL_STRING", q),
-                            new SqlParameter("@WEB_PAGE", html),
-                            new SqlParameter("@TARGET_URL",targetUrl)
-                        }
-            };
-            cmd.ExecuteNonQuery();
+                // The connection is opened on first use and then kept open for every later insert.
+                if (conn.State == ConnectionState.Closed)
+                    conn.Open();
+
+                SqlCommand cmd = new SqlCommand("ADD_URLS", conn)
+                {
+                    CommandType = CommandType.StoredProcedure,
+                    Parameters = { new SqlParameter("@URL_STRING", q),
+                                new SqlParameter("@WEB_PAGE", html),
+                                new SqlParameter("@TARGET_URL",targetUrl)
+                            }
+                };
+                cmd.ExecuteNonQuery();
+            }
         }
         private bool EnqueueURLs(string url)
         {
@@ -220,12 +224,9 @@ namespace PCrawler
         {
             // Modes 1 to 3 skip addresses already seen; mode 4 adds duplicates on purpose so the
             // map/reduce step can count them.
-            if (_visitedURL.ContainsKey(url) && mode <=3)
+            if (!_visitedURL.TryAdd(url, url) && mode <=3)
                 return false;
             _queueURLs.Add(url);
-            // TryAdd returns false for a key already present, so a duplicate add in mode 4 leaves
-            // the dictionary unchanged.
-            _visitedURL.TryAdd(url, url);
             return true;
         }
         // Μέθοδος για τον αλγόριθμο Παραγωγού-Καταναλωτή
@@ -233,10 +234,8 @@ namespace PCrawler
         {
             try
             {
-                Uri myUrl = null;
-                string pattern = (@"(href|HREF|src|SRC)[ ]*=[ ]*[""'][^""'#>]+[""']"); 
-                Regex regex = new Regex(pattern, RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                MatchCollection matches = regex.Matches(html_content);
+                Regex regex = new Regex(@"(href|HREF|src|SRC)[ ]*=[ ]*[""'][^""'#>]+[""']", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+                Match[] matches = regex.Matches(html_content).Cast<Match>().ToArray();
 
 
                 // iMode = 1 Tasks, 2 = PLINQ, 3 = Παραγωγός - Καταναλωτής, 4 = Map/Reduce PLINQ
@@ -252,16 +251,13 @@ namespace PCrawler
                             if (isCanceled)
                                 loopState.Break();
 
-                           // The captured variable pattern is overwritten by every parallel
-                           // iteration, so after this line it holds the current link, not the
-                           // regex.
-                           pattern = match.Value.Substring(match.Value.IndexOf('=') + 1).
+                           string pattern = match.Value.Substring(match.Value.IndexOf('=') + 1).
                                             Trim(new char[] { '"', '\'', '#', ' ', '>' });
 
                             // handle special case
                             if (pattern.IndexOf("..") != -1 || !pattern.StartsWith("http://") || pattern.StartsWith("https://") )
                             {
-                                if (Uri.TryCreate(pattern, UriKind.RelativeOrAbsolute, out myUrl))
+                                if (Uri.TryCreate(pattern, UriKind.RelativeOrAbsolute, out Uri myUrl))
                                 {
                                     pattern = new Uri(uri, myUrl).AbsoluteUri;
                                     if (!pattern.StartsWith("http://") && !pattern.StartsWith("https://") &&
@@ -292,12 +288,12 @@ namespace PCrawler
                                 if (isCanceled)
                                     loopState.Break();
                                 
-                                pattern = match.Value.Substring(match.Value.IndexOf('=') + 1).
+                                string pattern = match.Value.Substring(match.Value.IndexOf('=') + 1).
                                                 Trim(new char[] { '"', '\'', '#', ' ', '>' });
 
                                 if (pattern.IndexOf("..") != -1 || pattern.StartsWith("http://") || pattern.StartsWith("https://") ) // handle special case
                                 {
-                                    if (Uri.TryCreate(pattern, UriKind.RelativeOrAbsolute, out myUrl))
+                                    if (Uri.TryCreate(pattern, UriKind.RelativeOrAbsolute, out Uri myUrl))
                                     {
                                         pattern = new Uri(uri, myUrl).AbsoluteUri;
                                         if (!Regex.IsMatch(pattern, "^(http|https):"))
@@ -309,15 +305,12 @@ namespace PCrawler
                                                     
                         }, token);
                     }
-                    //  Task continuous to finish all tasks
-                    Task.Factory.ContinueWhenAll(tasks, items => _queueURLs.CompleteAdding());      
-
                     // Thread to start Consumer
                     Task task = Task.Factory.StartNew( () =>
                     {
-                        // Calls _SaveAllDataDB over and over until the collection is both marked
-                        // complete and empty.
-                        while (!_queueURLs.IsCompleted) { _SaveAllDataDB(uri.ToString(), iMode); }     // Κύρια να τελειώσει ο παραγωγός
+                        // Calls _SaveAllDataDB over and over until its own producers have ended and
+                        // the queue is empty.
+                        while (!tasks.All(t => t.IsCompleted) || _queueURLs.Count > 0) { _SaveAllDataDB(uri.ToString(), iMode); }     // Κύρια να τελειώσει ο παραγωγός
                        
                     } );
                     // Blocks the calling UI thread until the consumer task ends.
@@ -338,12 +331,11 @@ namespace PCrawler
                     // because one WebClient instance does not support parallel requests.
                     Parallel.ForEach(_queueURLs, () => new WebClient(), (string q, ParallelLoopState loopstate, WebClient webClient) =>
                     {
+                        if (!_visitedURL.TryUpdate(q, "", q))
+                            return webClient;
                         html = webClient.DownloadData(q);
                         AddUrls(targetUrl, q);
-                        // TryTake removes whichever item comes next, which may differ from q; q is
-                        // then overwritten by the taken item or left as it was when nothing was
-                        // taken.
-                        _queueURLs.TryTake(out q);
+                        _queueURLs.TryTake(out _);
                         if (q != targetUrl)
                             _Parser(LoadSiteContent(q), new Uri(q), Mode);
                         return webClient;
@@ -358,9 +350,11 @@ namespace PCrawler
                     _queueURLs.AsParallel().Where(q => Regex.IsMatch(q, "^(http|https):")).
                         ForAll(q =>
                         {
+                            if (!_visitedURL.TryUpdate(q, "", q))
+                                return;
                             html = webClient.Value.DownloadData(q);  //     Στον Πελάτη τον ρωτάμε για τα περιεχόμενα της ιστοσελίδας να αποθηκεύσουμε
                             AddUrls(targetUrl, q);           //     Προσθήκη των URL στη ΒΔ
-                            _queueURLs.TryTake(out q);
+                            _queueURLs.TryTake(out _);
                             if (q != targetUrl)
                                 _Parser(LoadSiteContent(q), new Uri(q), Mode);
                         });
@@ -382,6 +376,8 @@ namespace PCrawler
 
                     foreach (var item in result) // For each web page counting its occurrences
                     {                           // store to Database
+                        if (!_visitedURL.TryUpdate(item.URLs, "", item.URLs))
+                            continue;
                         // A new WebClient per item.
                         WebClient webClient = new WebClient();
                         html = webClient.DownloadData(item.URLs);

@@ -120,6 +120,21 @@ namespace PCrawler.Tests
             return crawler;
         }
 
+        [Theory]
+        [InlineData(0, "index.html a.html b.html sub/d.html img/logo.png")]
+        [InlineData(1, "index.html a.html b.html sub/d.html img/logo.png")]
+        [InlineData(2, "index.html a.html b.html sub/d.html img/logo.png")]
+        [InlineData(3, "c.html sub/d.html b.html")]
+        [InlineData(4, "a.html")]
+        public void CrawlStoresEachPageOnceWithItsOwnBytes(int algorithm, string expected)
+        {
+            int boxes = 0;
+            List<Row> rows = WaitForRows(() => Crawl("index.html", algorithm), ref boxes);
+            Assert.Equal(expected.Split(' ').OrderBy(u => u), rows.Select(r => r.UrlString.Substring(Site.Length)).OrderBy(u => u));
+            Assert.All(rows, r => Assert.Equal(Page(r.UrlString.Substring(Site.Length)), r.WebPage));
+            Assert.Equal(0, boxes);
+        }
+
         [Fact]
         public void LoginOpensTheStandInAndRefusesADeadServer()
         {
