@@ -55,17 +55,18 @@ namespace PCrawler
 
         private void ufCrawler_Load(object sender, EventArgs e)
         {
-            queURLs = new Queue();
-            visitedURLS = new Dictionary<string, string>();
-            _queueURLs = new BlockingCollection<string>();
-            _visitedURL = new ConcurrentDictionary<string, string>();
-            token = tokenSource.Token;
             w = new WebClient();
             cmbAlg.SelectedIndex = 0;
         }
         private void btnCrawl_Click(object sender, EventArgs e)
         {
             isCanceled = false;
+            queURLs = new Queue();
+            visitedURLS = new Dictionary<string, string>();
+            _queueURLs = new BlockingCollection<string>();
+            _visitedURL = new ConcurrentDictionary<string, string>();
+            tokenSource = new CancellationTokenSource();
+            token = tokenSource.Token;
             if (cmbAlg.SelectedIndex == 0)
                 backWorker.RunWorkerAsync();
             else if (cmbAlg.SelectedIndex < 1)
@@ -83,8 +84,8 @@ namespace PCrawler
                 backWorker.CancelAsync();
             else
             {
-                // The token comes from a single source made with the form, so once cancelled it
-                // stays cancelled, and later parallel runs started with it will not run.
+                // Each Crawl makes a new token source, so a cancelled token stops only the
+                // current run.
                 if (token.CanBeCanceled)
                     tokenSource.Cancel();
             }
@@ -313,8 +314,6 @@ namespace PCrawler
                         while (!tasks.All(t => t.IsCompleted) || _queueURLs.Count > 0) { _SaveAllDataDB(uri.ToString(), iMode); }     // Κύρια να τελειώσει ο παραγωγός
                        
                     } );
-                    // Blocks the calling UI thread until the consumer task ends.
-                    task.Wait();
                 }
             }
             catch (Exception) { MessageBox.Show("Error Parsing page", "Error", MessageBoxButtons.OKCancel); }

@@ -35,7 +35,7 @@ namespace PCrawler.Tests
         private static byte[] Page(string path)
         {
             if (path.StartsWith("chain/"))
-                return Encoding.UTF8.GetBytes("<a href=\"" + (int.Parse(path.Substring(6).Split('.')[0]) + 1) + ".html\">next</a>");
+                return Encoding.UTF8.GetBytes(path == "chain/300.html" ? "end" : "<a href=\"../chain/" + (int.Parse(path.Substring(6).Split('.')[0]) + 1) + ".html\">next</a>");
             switch (path)
             {
                 case "index.html": return Encoding.UTF8.GetBytes("<h1>Index</h1><a href=\"a.html\">A</a> <a href=\"b.html\">B</a> <a href=\"a.html\">A again</a> <a href=\"" + Site + "c.html\">C</a> <img src=\"img/logo.png\">");
@@ -132,6 +132,26 @@ namespace PCrawler.Tests
             List<Row> rows = WaitForRows(() => Crawl("index.html", algorithm), ref boxes);
             Assert.Equal(expected.Split(' ').OrderBy(u => u), rows.Select(r => r.UrlString.Substring(Site.Length)).OrderBy(u => u));
             Assert.All(rows, r => Assert.Equal(Page(r.UrlString.Substring(Site.Length)), r.WebPage));
+            Assert.Equal(0, boxes);
+        }
+
+        [Fact]
+        public void StopEndsACrawlEarlyAndCrawlAgainStoresRows()
+        {
+            int boxes = 0;
+            ufCrawler crawler = null;
+            int stopped = WaitForRows(() =>
+            {
+                crawler = Crawl("chain/0.html", 3);
+                for (DateTime start = DateTime.Now; server.Rows.Count < 3 && DateTime.Now - start < TimeSpan.FromSeconds(30);)
+                    Application.DoEvents();
+                Find<Button>(crawler, "btnStop").PerformClick();
+            }, ref boxes).Count;
+            Assert.InRange(stopped, 3, 250);
+
+            Find<ComboBox>(crawler, "cmbAlg").SelectedIndex = 1;
+            List<Row> rows = WaitForRows(() => Find<Button>(crawler, "btnCrawl").PerformClick(), ref boxes);
+            Assert.Equal(300, rows.Skip(stopped).Select(r => r.UrlString).Distinct().Count());
             Assert.Equal(0, boxes);
         }
 
