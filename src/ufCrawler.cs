@@ -157,7 +157,7 @@ namespace PCrawler
                 while (queURLs.Count > 0)
                 {
                      q = (string)queURLs.Dequeue();
-                     // Downloads into the shared html field, which AddUrls then reads, so the
+                     // Downloads into this thread's html field, which AddUrls then reads, so the
                      // download must come before the insert.
                      html = w.DownloadData(q);        //     Στον Πελάτη τον ρωτάμε για τα περιεχόμενα της ιστοσελίδας να αποθηκεύσουμε
                      AddUrls(targetUrl, q);           //     Προσθήκη των URL στη ΒΔ

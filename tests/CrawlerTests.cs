@@ -156,6 +156,16 @@ namespace PCrawler.Tests
         }
 
         [Fact]
+        public void ExitClosesTheCrawlerWindow()
+        {
+            ufCrawler crawler = new ufCrawler(connStr);
+            crawler.Show();
+            Find<Button>(crawler, "btnExit").PerformClick();
+            Application.DoEvents();
+            Assert.Empty(Application.OpenForms);
+        }
+
+        [Fact]
         public void LoginOpensTheStandInAndRefusesADeadServer()
         {
             ufLoginForm login = new ufLoginForm();
