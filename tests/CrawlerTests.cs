@@ -19,6 +19,7 @@ namespace PCrawler.Tests
         private static readonly string Site = StartSite();
         private readonly TdsServer server = new TdsServer(0, System.IO.Path.GetTempFileName());
         private readonly string connStr;
+        private int messageBoxes;
 
         public CrawlerTests()
         {
@@ -79,15 +80,14 @@ namespace PCrawler.Tests
 
         // Pumps the form's messages until no row is added for three seconds; closes and counts
         // any message box shown meanwhile.
-        private List<Row> WaitForRows(Action action, ref int messageBoxes)
+        private List<Row> WaitForRows(Action action)
         {
-            int boxes = 0;
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is ufCrawler || f is ufLoginForm)).ToArray())
                 {
-                    boxes++;
+                    messageBoxes++;
                     f.Close();
                 }
             };
@@ -105,7 +105,6 @@ namespace PCrawler.Tests
                 }
             }
             timer.Dispose();
-            messageBoxes += boxes;
             lock (server.Rows)
                 return server.Rows.ToList();
         }
@@ -128,17 +127,22 @@ namespace PCrawler.Tests
         [InlineData(4, "a.html")]
         public void CrawlStoresEachPageOnceWithItsOwnBytes(int algorithm, string expected)
         {
-            int boxes = 0;
-            List<Row> rows = WaitForRows(() => Crawl("index.html", algorithm), ref boxes);
+            List<Row> rows = WaitForRows(() => Crawl("index.html", algorithm));
             Assert.Equal(expected.Split(' ').OrderBy(u => u), rows.Select(r => r.UrlString.Substring(Site.Length)).OrderBy(u => u));
             Assert.All(rows, r => Assert.Equal(Page(r.UrlString.Substring(Site.Length)), r.WebPage));
-            Assert.Equal(0, boxes);
+            Assert.Equal(0, messageBoxes);
+        }
+
+        [Fact]
+        public void CrawlOfAnAddressThatDoesNotAnswerStoresAndShowsNothing()
+        {
+            Assert.Empty(WaitForRows(() => Crawl("missing.html", 3)));
+            Assert.Equal(0, messageBoxes);
         }
 
         [Fact]
         public void StopEndsACrawlEarlyAndCrawlAgainStoresRows()
         {
-            int boxes = 0;
             ufCrawler crawler = null;
             int stopped = WaitForRows(() =>
             {
@@ -146,13 +150,13 @@ namespace PCrawler.Tests
                 for (DateTime start = DateTime.Now; server.Rows.Count < 3 && DateTime.Now - start < TimeSpan.FromSeconds(30);)
                     Application.DoEvents();
                 Find<Button>(crawler, "btnStop").PerformClick();
-            }, ref boxes).Count;
+            }).Count;
             Assert.InRange(stopped, 3, 250);
 
             Find<ComboBox>(crawler, "cmbAlg").SelectedIndex = 1;
-            List<Row> rows = WaitForRows(() => Find<Button>(crawler, "btnCrawl").PerformClick(), ref boxes);
+            List<Row> rows = WaitForRows(() => Find<Button>(crawler, "btnCrawl").PerformClick());
             Assert.Equal(300, rows.Skip(stopped).Select(r => r.UrlString).Distinct().Count());
-            Assert.Equal(0, boxes);
+            Assert.Equal(0, messageBoxes);
         }
 
         [Fact]
@@ -172,10 +176,9 @@ namespace PCrawler.Tests
             login.Show();
             Find<TextBox>(login, "txtServer").Text = "127.0.0.1," + server.Port;
             Find<TextBox>(login, "txtUser").Text = "sa";
-            int boxes = 0;
-            WaitForRows(() => Find<Button>(login, "btnLogin").PerformClick(), ref boxes);
+            WaitForRows(() => Find<Button>(login, "btnLogin").PerformClick());
             Assert.Equal(DialogResult.OK, login.DialogResult);
-            Assert.Equal(0, boxes);
+            Assert.Equal(0, messageBoxes);
             using (SqlConnection conn = new SqlConnection(login.ConnStr))
                 conn.Open();
 
@@ -185,9 +188,9 @@ namespace PCrawler.Tests
             dead.Start();
             Find<TextBox>(login, "txtServer").Text = "127.0.0.1," + ((IPEndPoint)dead.LocalEndpoint).Port;
             dead.Stop();
-            WaitForRows(() => Find<Button>(login, "btnLogin").PerformClick(), ref boxes);
+            WaitForRows(() => Find<Button>(login, "btnLogin").PerformClick());
             Assert.NotEqual(DialogResult.OK, login.DialogResult);
-            Assert.Equal(1, boxes);
+            Assert.Equal(1, messageBoxes);
             Assert.True(login.Visible);
 
             Find<Button>(login, "btnCancel").PerformClick();
