@@ -49,12 +49,18 @@ namespace PCrawler.Tests
             return null;
         }
 
-        private static string StartSite()
+        private static int FreePort()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            string site = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            return port;
+        }
+
+        private static string StartSite()
+        {
+            string site = "http://127.0.0.1:" + FreePort() + "/";
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(site);
             listener.Start();
@@ -184,10 +190,7 @@ namespace PCrawler.Tests
 
             login = new ufLoginForm();
             login.Show();
-            TcpListener dead = new TcpListener(IPAddress.Loopback, 0);
-            dead.Start();
-            Find<TextBox>(login, "txtServer").Text = "127.0.0.1," + ((IPEndPoint)dead.LocalEndpoint).Port;
-            dead.Stop();
+            Find<TextBox>(login, "txtServer").Text = "127.0.0.1," + FreePort();
             WaitForRows(() => Find<Button>(login, "btnLogin").PerformClick());
             Assert.NotEqual(DialogResult.OK, login.DialogResult);
             Assert.Equal(1, messageBoxes);
