@@ -68,7 +68,7 @@ namespace PCrawler
             tokenSource = new CancellationTokenSource();
             token = tokenSource.Token;
             if (cmbAlg.SelectedIndex == 0)
-                backWorker.RunWorkerAsync();
+                backWorker.RunWorkerAsync(this.urlEdit.Text);
             else if (cmbAlg.SelectedIndex < 1)
                 return;
             else
@@ -98,9 +98,9 @@ namespace PCrawler
 
         private void backWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Runs on the worker thread but reads urlEdit.Text and, through Parser, sets
-            // progressBar1 properties.
-            Parser(LoadSiteContent(this.urlEdit.Text), new Uri(this.urlEdit.Text));
+            // Runs on the worker thread, so the start URL comes as the argument and Parser sets
+            // progressBar1 properties through Invoke.
+            Parser(LoadSiteContent((string)e.Argument), new Uri((string)e.Argument));
         }
 
         private void cmbAlg_SelectedIndexChanged(object sender, EventArgs e)
@@ -156,6 +156,8 @@ namespace PCrawler
                 string q;
                 while (queURLs.Count > 0)
                 {
+                   try
+                   {
                      q = (string)queURLs.Dequeue();
                      // Downloads into this thread's html field, which AddUrls then reads, so the
                      // download must come before the insert.
@@ -168,6 +170,8 @@ namespace PCrawler
                      // page, so depth grows with the link chain and the visited dictionary is what
                      // stops revisits.
                      Parser(LoadSiteContent(q), new Uri(q));
+                   }
+                   catch (Exception) { }
                 }
             }
             catch (Exception) { }
@@ -185,8 +189,11 @@ namespace PCrawler
 
                 // Progress runs from 0 up to the match count of the current page; each nested
                 // Parser call resets it.
-                progressBar1.Value = 0;
-                progressBar1.Maximum = matches.Count;
+                Invoke((Action)(() =>
+                {
+                    progressBar1.Value = 0;
+                    progressBar1.Maximum = matches.Count;
+                }));
                 currIndex = 0;
                 foreach (Match match in matches)
                 {

@@ -133,6 +133,8 @@ namespace PCrawler.Tests
         [InlineData(4, "a.html")]
         public void CrawlStoresEachPageOnceWithItsOwnBytes(int algorithm, string expected)
         {
+            // As on Windows under a debugger: a control touched off the UI thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             List<Row> rows = WaitForRows(() => Crawl("index.html", algorithm));
             Assert.Equal(expected.Split(' ').OrderBy(u => u), rows.Select(r => r.UrlString.Substring(Site.Length)).OrderBy(u => u));
             Assert.All(rows, r => Assert.Equal(Page(r.UrlString.Substring(Site.Length)), r.WebPage));
