@@ -151,13 +151,11 @@ namespace PCrawler
 
         private void SaveAllDataDB(string targetUrl)
         {
-            try
+            string q;
+            while (queURLs.Count > 0)
             {
-                string q;
-                while (queURLs.Count > 0)
+                try
                 {
-                   try
-                   {
                      q = (string)queURLs.Dequeue();
                      // Downloads into this thread's html field, which AddUrls then reads, so the
                      // download must come before the insert.
@@ -170,11 +168,9 @@ namespace PCrawler
                      // page, so depth grows with the link chain and the visited dictionary is what
                      // stops revisits.
                      Parser(LoadSiteContent(q), new Uri(q));
-                   }
-                   catch (Exception) { }
                 }
+                catch (Exception) { }
             }
-            catch (Exception) { }
         }
 
         private void Parser(string html_content, Uri uri)
