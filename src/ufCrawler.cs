@@ -255,19 +255,19 @@ namespace PCrawler
                             if (isCanceled)
                                 loopState.Break();
 
-                           string pattern = match.Value.Substring(match.Value.IndexOf('=') + 1).
+                           string current = match.Value.Substring(match.Value.IndexOf('=') + 1).
                                             Trim(new char[] { '"', '\'', '#', ' ', '>' });
 
                             // handle special case
-                            if (pattern.IndexOf("..") != -1 || !pattern.StartsWith("http://") || pattern.StartsWith("https://") )
+                            if (current.IndexOf("..") != -1 || !current.StartsWith("http://") || current.StartsWith("https://") )
                             {
-                                if (Uri.TryCreate(pattern, UriKind.RelativeOrAbsolute, out Uri myUrl))
+                                if (Uri.TryCreate(current, UriKind.RelativeOrAbsolute, out Uri myUrl))
                                 {
-                                    pattern = new Uri(uri, myUrl).AbsoluteUri;
-                                    if (!pattern.StartsWith("http://") && !pattern.StartsWith("https://") &&
-                                            !Regex.IsMatch(pattern, "^(http|https):"))
-                                        pattern = "http://" + pattern;
-                                    _EnqueueURLs(pattern, iMode);
+                                    current = new Uri(uri, myUrl).AbsoluteUri;
+                                    if (!current.StartsWith("http://") && !current.StartsWith("https://") &&
+                                            !Regex.IsMatch(current, "^(http|https):"))
+                                        current = "http://" + current;
+                                    _EnqueueURLs(current, iMode);
                                 }
                             }
                         });
@@ -292,17 +292,17 @@ namespace PCrawler
                                 if (isCanceled)
                                     loopState.Break();
                                 
-                                string pattern = match.Value.Substring(match.Value.IndexOf('=') + 1).
+                                string current = match.Value.Substring(match.Value.IndexOf('=') + 1).
                                                 Trim(new char[] { '"', '\'', '#', ' ', '>' });
 
-                                if (pattern.IndexOf("..") != -1 || pattern.StartsWith("http://") || pattern.StartsWith("https://") ) // handle special case
+                                if (current.IndexOf("..") != -1 || current.StartsWith("http://") || current.StartsWith("https://") ) // handle special case
                                 {
-                                    if (Uri.TryCreate(pattern, UriKind.RelativeOrAbsolute, out Uri myUrl))
+                                    if (Uri.TryCreate(current, UriKind.RelativeOrAbsolute, out Uri myUrl))
                                     {
-                                        pattern = new Uri(uri, myUrl).AbsoluteUri;
-                                        if (!Regex.IsMatch(pattern, "^(http|https):"))
-                                            pattern = "http://" + pattern;
-                                        _EnqueueURLs(pattern, iMode); // Αντιγραφή URL στο Dictionary 
+                                        current = new Uri(uri, myUrl).AbsoluteUri;
+                                        if (!Regex.IsMatch(current, "^(http|https):"))
+                                            current = "http://" + current;
+                                        _EnqueueURLs(current, iMode); // Αντιγραφή URL στο Dictionary 
                                     }
                                 }
                             });
