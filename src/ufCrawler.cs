@@ -250,7 +250,7 @@ namespace PCrawler
                     {
                         if (token.IsCancellationRequested)
                             token.ThrowIfCancellationRequested();
-                        Parallel.ForEach(matches.Cast<Match>(), (match, loopState) =>
+                        Parallel.ForEach(matches, (match, loopState) =>
                         {
                             if (isCanceled)
                                 loopState.Break();
@@ -287,7 +287,7 @@ namespace PCrawler
                             if (token.IsCancellationRequested)
                                 token.ThrowIfCancellationRequested();
 
-                            Parallel.ForEach(matches.Cast<Match>(), (match, loopState) =>  // Για κάθε Match τσεκάρουμε αν είναι καταχωρημένο το URL στο Dictionary
+                            Parallel.ForEach(matches, (match, loopState) =>  // Για κάθε Match τσεκάρουμε αν είναι καταχωρημένο το URL στο Dictionary
                             {
                                 if (isCanceled)
                                     loopState.Break();
@@ -310,7 +310,7 @@ namespace PCrawler
                         }, token);
                     }
                     // Thread to start Consumer
-                    Task task = Task.Factory.StartNew( () =>
+                    Task.Factory.StartNew( () =>
                     {
                         // Calls _SaveAllDataDB over and over until its own producers have ended and
                         // the queue is empty.
@@ -368,7 +368,7 @@ namespace PCrawler
 
                     // Keeps only addresses seen more than once, so in mode 4 an address that
                     // appears a single time is never saved or followed.
-                    var result = map.Cast<IGrouping<string, int>>().AsParallel().
+                    var result = map.AsParallel().
                                      Where(urlMap => urlMap.Count() > 1).
                                      Select(urlMap => new
                                      {
