@@ -26,7 +26,7 @@ namespace PCrawler
         private CancellationToken token;
         private ILookup<string, int> map;
         private SqlConnection conn;
-        private WebClient w;
+        private WebClient webClient;
         [ThreadStatic]
         private static byte[] html;
         private bool isCanceled = false;
@@ -55,7 +55,7 @@ namespace PCrawler
 
         private void ufCrawler_Load(object sender, EventArgs e)
         {
-            w = new WebClient();
+            webClient = new WebClient();
             cmbAlg.SelectedIndex = 0;
         }
         private void btnCrawl_Click(object sender, EventArgs e)
@@ -159,7 +159,7 @@ namespace PCrawler
                      q = (string)queURLs.Dequeue();
                      // Downloads into this thread's html field, which AddUrls then reads, so the
                      // download must come before the insert.
-                     html = w.DownloadData(q);        //     Στον Πελάτη τον ρωτάμε για τα περιεχόμενα της ιστοσελίδας να αποθηκεύσουμε
+                     html = webClient.DownloadData(q);        //     Στον Πελάτη τον ρωτάμε για τα περιεχόμενα της ιστοσελίδας να αποθηκεύσουμε
                      AddUrls(targetUrl, q);           //     Προσθήκη των URL στη ΒΔ
                      if (q == targetUrl)
                          continue;
